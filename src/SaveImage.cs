@@ -417,13 +417,11 @@ namespace Updatephoto
                             
                             if (filename.ToUpper().Contains("PNG"))
                             {
-                            // PNG rows get a path that cuts 23 characters, one more than the
-                            // style-code cut above.
-                            SaveImageDatatoDB(mfimgeguid, 999, filename, filepath.Substring(0, filepath.Length - 23), "PNG", Photodata, conn);
+                            SaveImageDatatoDB(mfimgeguid, 999, filename, filepath.Substring(0, filepath.Length - 22), "PNG", Photodata, conn);
                             }
                             else
                             {
-                            SaveImageDatatoDB(mfimgeguid, 999, filename, filepath.Substring(0, filepath.Length - 23), "jpg", Photodata, conn);
+                            SaveImageDatatoDB(mfimgeguid, 999, filename, filepath.Substring(0, filepath.Length - 22), "jpg", Photodata, conn);
                             }
 
                             SaveMfstyi(styleCode, colorCode, view, mfimgeguid, conn);
@@ -432,7 +430,7 @@ namespace Updatephoto
                             // 1000) is also saved to GB as type 1. This does not depend on SaveGB.
                             if (saveTigerSize.Length > 0 && filename.Contains(saveTigerSize))  //三合一  SaveTigerSize 为 1000  
                             {
-                            SaveImageDatatoDB(mfimgeguid, 1, filename, filepath.Substring(0, filepath.Length - 23), "jpg", Photodata, fe_conn);
+                            SaveImageDatatoDB(mfimgeguid, 1, filename, filepath.Substring(0, filepath.Length - 22), "jpg", Photodata, fe_conn);
                             SaveMfstyi(styleCode, colorCode, view, mfimgeguid, fe_conn);
                             }
 
@@ -440,7 +438,7 @@ namespace Updatephoto
                             // contains the SaveTigerSize value is written twice.
                             if (filename.ToUpper().Contains("PNG"))
                             {
-                            SaveImageDatatoDB(mfimgeguid, 1, filename, filepath.Substring(0, filepath.Length - 23), "PNG", Photodata, fe_conn);
+                            SaveImageDatatoDB(mfimgeguid, 1, filename, filepath.Substring(0, filepath.Length - 22), "PNG", Photodata, fe_conn);
                             SaveMfstyi(styleCode, colorCode, view, mfimgeguid, fe_conn);
                             }
                         }
