@@ -275,7 +275,7 @@ namespace SqlServerStandIn
 
         static string Definition(SqliteConnection db, string name)
         {
-            using (SqliteCommand command = new SqliteCommand("SELECT definition FROM sqlserver_procedures WHERE name = @name COLLATE NOCASE", db))
+            using (SqliteCommand command = new SqliteCommand("SELECT definition FROM sqlserver_procedures WHERE name = @name", db))
             {
                 command.Parameters.AddWithValue("@name", name);
                 return command.ExecuteScalar() as string;
@@ -382,55 +382,44 @@ namespace SqlServerStandIn
                 Done(done, 0x11, rows);
             }
 
-            // Column types sent back: bigint, int, float, datetime, uniqueidentifier,
-            // varbinary(max) and nvarchar(max).
-            static readonly byte[][] TypeInfos = { new byte[] { 0x26, 8 }, new byte[] { 0x26, 4 }, new byte[] { 0x6D, 8 }, new byte[] { 0x6F, 8 },
-                new byte[] { 0x24, 16 }, new byte[] { 0xA5, 0xFF, 0xFF }, new byte[] { 0xE7, 0xFF, 0xFF, 0x04, 0x08, 0xD0, 0x00, 0x00 } };
+            // Column types sent back: int, datetime, uniqueidentifier, varbinary(max) and nvarchar(max).
+            static readonly byte[][] TypeInfos = { new byte[] { 0x26, 4 }, new byte[] { 0x6F, 8 }, new byte[] { 0x24, 16 },
+                new byte[] { 0xA5, 0xFF, 0xFF }, new byte[] { 0xE7, 0xFF, 0xFF, 0x04, 0x08, 0xD0, 0x00, 0x00 } };
 
             static int Kind(Type type)
             {
-                if (type == typeof(long))
+                if (type == typeof(int))
                     return 0;
-                if (type == typeof(int) || type == typeof(short) || type == typeof(byte) || type == typeof(bool))
-                    return 1;
-                if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
-                    return 2;
                 if (type == typeof(DateTime))
-                    return 3;
+                    return 1;
                 if (type == typeof(Guid))
-                    return 4;
-                return type == typeof(byte[]) ? 5 : 6;
+                    return 2;
+                return type == typeof(byte[]) ? 3 : 4;
             }
 
             void Value(int kind, object value)
             {
                 if (value is DBNull)
                 {
-                    if (kind < 5)
+                    if (kind < 3)
                         Write((byte)0);
                     else
                         Write(ulong.MaxValue);
                     return;
                 }
-                if (kind < 5)
+                if (kind < 3)
                     Write(TypeInfos[kind][1]);
                 switch (kind)
                 {
                     case 0:
-                        Write(Convert.ToInt64(value));
-                        break;
-                    case 1:
                         Write(Convert.ToInt32(value));
                         break;
-                    case 2:
-                        Write(Convert.ToDouble(value));
-                        break;
-                    case 3:
+                    case 1:
                         DateTime time = (DateTime)value;
                         Write((time.Date - new DateTime(1900, 1, 1)).Days);
                         Write((int)(time.TimeOfDay.Ticks * 3 / 100000));
                         break;
-                    case 4:
+                    case 2:
                         Write(((Guid)value).ToByteArray());
                         break;
                     default:
