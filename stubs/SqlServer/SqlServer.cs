@@ -188,20 +188,20 @@ namespace SqlServerStandIn
         {
             Match create = CreateProcedure.Match(sql);
             Match call = Regex.Match(sql, @"^\s*(\w+)(.*)$", RegexOptions.Singleline);
-            string definition = create.Success ? null : Definition(db, call.Groups[1].Value);
+            Match procedure = create.Success ? null : Procedure(db, call.Groups[1].Value);
             if (create.Success)
             {
                 Query(db, "INSERT OR REPLACE INTO sqlserver_procedures VALUES (@name, @definition)",
                     new Dictionary<string, object> { { "@name", create.Groups[1].Value }, { "@definition", sql } }, reply, 0xFD);
             }
-            else if (definition != null)
+            else if (procedure != null)
             {
-                MatchCollection names = ProcedureParameters(definition);
+                MatchCollection names = Regex.Matches(procedure.Groups[2].Value, @"@\w+");
                 MatchCollection values = Regex.Matches(call.Groups[2].Value, @"N?'((?:[^']|'')*)'");
                 Dictionary<string, object> parameters = new Dictionary<string, object>();
                 for (int i = 0; i < names.Count && i < values.Count; i++)
                     parameters[names[i].Value] = values[i].Groups[1].Value.Replace("''", "'");
-                Query(db, CreateProcedure.Match(definition).Groups[3].Value, parameters, reply, 0xFD);
+                Query(db, procedure.Groups[3].Value, parameters, reply, 0xFD);
             }
             else
             {
@@ -226,10 +226,10 @@ namespace SqlServerStandIn
                 r.ReadByte();
                 parameters[name] = ReadValue(r);
             }
-            string definition = Definition(db, proc);
-            if (definition == null)
+            Match procedure = Procedure(db, proc);
+            if (procedure == null)
                 throw new InvalidOperationException("Could not find stored procedure '" + proc + "'.");
-            Query(db, CreateProcedure.Match(definition).Groups[3].Value, parameters, reply, 0xFF);
+            Query(db, procedure.Groups[3].Value, parameters, reply, 0xFF);
             reply.Write((byte)0x79);
             reply.Write(0);
             reply.Done(0xFE, 0, 0);
@@ -273,18 +273,17 @@ namespace SqlServerStandIn
             }
         }
 
-        static string Definition(SqliteConnection db, string name)
+        /// <summary>
+        /// The kept CREATE PROCEDURE of that name, parsed: name, parameters and body; null when none.
+        /// </summary>
+        static Match Procedure(SqliteConnection db, string name)
         {
             using (SqliteCommand command = new SqliteCommand("SELECT definition FROM sqlserver_procedures WHERE name = @name", db))
             {
                 command.Parameters.AddWithValue("@name", name);
-                return command.ExecuteScalar() as string;
+                string definition = command.ExecuteScalar() as string;
+                return definition == null ? null : CreateProcedure.Match(definition);
             }
-        }
-
-        static MatchCollection ProcedureParameters(string definition)
-        {
-            return Regex.Matches(CreateProcedure.Match(definition).Groups[2].Value, @"@\w+");
         }
 
         /// <summary>
