@@ -68,7 +68,7 @@ GO
 CREATE PROCEDURE aspx_LoadBeforeAfterPhoto
 AS
 SELECT phtxnt, phtpps, tpathr, tpcdat, tptype, tptopi FROM BeforeAfterPackage;
-SELECT pptxnt, ppname FROM BeforeAfterPicture;
+SELECT pptxnt, ppname, ppseqn FROM BeforeAfterPicture;
 GO
 
 -- The name is "pak1?" and the last five characters of the package folder "pak" + id.

@@ -108,17 +108,17 @@ namespace Updatephoto
                             if (_picdt != null && _picdt.Rows.Count > 0)
                             {
                                 // The lookup key is the first four characters of the file name,
-                                // then "?", then the last five characters of the folder path. For
-                                // example, file "pak1_2.jpg" in folder "...\pak12345" gives
-                                // "pak1?12345".
+                                // then "?", then the last five characters of the folder path, with
+                                // the sequence number. For example, file "pak1_2.jpg" in folder
+                                // "...\pak12345" gives "pak1?12345" and sequence "2".
                                 string stylenum = filename.Substring(0, 4);
                                 string color = dir.Substring(dir.Length - 5, 5);
                                 string picname = stylenum + "?" + color;
 
-                                // The package id and picture name are spliced into the filter text
-                                // unescaped, so a single quote in either makes Select throw and
-                                // ends the whole scan.
-                                DataRow[] pic_rs = _picdt.Select("pptxnt='" + phtxnt + "' and ppname ='" + picname + "'");
+                                // The package id, picture name and sequence are spliced into the
+                                // filter text unescaped, so a single quote in any of them makes
+                                // Select throw and ends the whole scan.
+                                DataRow[] pic_rs = _picdt.Select("pptxnt='" + phtxnt + "' and ppname ='" + picname + "' and Convert(ppseqn, 'System.String') ='" + filename.Substring(5, 1) + "'");
                                 if (pic_rs != null && pic_rs.Length > 0)
                                 {
                                     // A photo that already has a picture row is skipped, so reruns

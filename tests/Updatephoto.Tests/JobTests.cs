@@ -106,6 +106,7 @@ namespace Updatephoto.Tests
         {
             DBClient.NonQuery("INSERT INTO BeforeAfterPackage VALUES ('12345', 'P1', '0f8fad5b-d9cb-469f-a165-70867728950e', '2026-12-01 08:00:00', '7c9e6679-7425-40de-944b-e07fc1f90ae7', 'Kitchen')", EShop);
             Photo("photos/pak12345/pak1_1.jpg", ImageFormat.Jpeg);
+            Program.Main(new[] { "beforeafter" });
             Photo("photos/pak12345/pak1_2.jpg", ImageFormat.Jpeg);
 
             Program.Main(new[] { "beforeafter" });
