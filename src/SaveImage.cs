@@ -244,8 +244,9 @@ namespace Updatephoto
                                 foreach (string dirname in dirs)
                                 {
                                     string filenetpath = dirname + "\\" + "SEL";
-                                    // A style folder without a SEL subfolder makes GetFiles throw,
-                                    // which aborts the whole remaining scan.
+                                    // A style folder without a SEL subfolder has no package photos.
+                                    if (!Directory.Exists(filenetpath))
+                                        continue;
                                     string[] filelist = Directory.GetFiles(filenetpath, searchPattern);
 
                                     foreach (string filename2 in filelist)

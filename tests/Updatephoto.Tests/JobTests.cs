@@ -93,8 +93,12 @@ namespace Updatephoto.Tests
         {
             string pak = Photo("photos/PAKGIOCN123/pak1_0800_1000.jpg", ImageFormat.Jpeg);
             string group = Photo("group/00001234/GIOCN123/SEL/pak12345_1.jpg", ImageFormat.Jpeg);
+            Directory.CreateDirectory("group/00001234/GIOCN000");
+            int logged = Entries().Length;
 
             Program.Main(new[] { "true", "true", "GIOCN*" });
+
+            Assert.Equal(logged, Entries().Length);
 
             Assert.Equal(new[] { "pak12345_1.jpg|999|" + group, "pak1_0800_1000.jpg|999|" + pak },
                 Rows("SELECT imname, imtype, impath FROM mfimge ORDER BY imname", EShop));
