@@ -292,22 +292,24 @@ namespace Updatephoto
             try
             {
                 // The image is decoded and re-encoded, so the stored bytes are not the original
-                // file bytes. Neither img nor the stream is disposed, so the file stays locked
-                // until the objects are collected.
-                Image img = Image.FromFile(filepath);
-                MemoryStream mStream = new MemoryStream();
-                // The format is chosen by searching the whole path for "PNG", so a folder name
-                // containing it also forces PNG.
-                if (filepath.ToUpper().Contains("PNG"))
+                // file bytes.
+                byte[] Photodata;
+                using (Image img = Image.FromFile(filepath))
+                using (MemoryStream mStream = new MemoryStream())
                 {
-                    img.Save(mStream, ImageFormat.Png);
-                }
-                else
-                {
-                    img.Save(mStream, ImageFormat.Jpeg);
-                }
+                    // The format is chosen by searching the whole path for "PNG", so a folder name
+                    // containing it also forces PNG.
+                    if (filepath.ToUpper().Contains("PNG"))
+                    {
+                        img.Save(mStream, ImageFormat.Png);
+                    }
+                    else
+                    {
+                        img.Save(mStream, ImageFormat.Jpeg);
+                    }
 
-                byte[] Photodata = mStream.ToArray();
+                    Photodata = mStream.ToArray();
+                }
 
                 Guid mfimgeguid;
                 // This test is case-insensitive, so any name containing "ph" in any case takes
