@@ -6,7 +6,7 @@ CREATE TABLE mfimge (
     imiden uniqueidentifier NOT NULL,
     imtype int NOT NULL,
     imname varchar(50) NOT NULL,
-    impath varchar(50) NOT NULL,
+    impath varchar(255) NOT NULL,
     imextd varchar(5) NOT NULL,
     imdata image NULL,
     PRIMARY KEY (imiden, imtype)
@@ -53,7 +53,7 @@ CREATE TABLE PhotoLog (
 )
 GO
 
-CREATE PROCEDURE aspx_SaveTalmetraImage @pnId uniqueidentifier, @pcType int, @pcName varchar(50), @pcPath varchar(50), @pcExtd varchar(5), @pcPhotoData image
+CREATE PROCEDURE aspx_SaveTalmetraImage @pnId uniqueidentifier, @pcType int, @pcName varchar(50), @pcPath varchar(255), @pcExtd varchar(5), @pcPhotoData image
 AS
 DELETE FROM mfimge WHERE imiden = @pnId AND imtype = @pcType;
 INSERT INTO mfimge (imiden, imtype, imname, impath, imextd, imdata) VALUES (@pnId, @pcType, @pcName, @pcPath, @pcExtd, @pcPhotoData);

@@ -616,8 +616,8 @@ namespace Updatephoto
             }
         }
         /// <summary>
-        /// The name and path are sent as VarChar(50). Longer values are cut by the parameter size,
-        /// so lookups on the full path may later miss.
+        /// The name is sent as VarChar(50), and a longer name is cut by the parameter size. The path
+        /// is sent whole, up to 255 characters, as GetMfimge looks it up.
         /// </summary>
         private void SaveImageDatatoDB(Guid imageID, int type, string fileName, string filePath, string ext,
             byte[] data, string conn)
@@ -626,7 +626,7 @@ namespace Updatephoto
 								  new SqlParameter("@pnId", System.Data.SqlDbType.UniqueIdentifier),
 								  new SqlParameter("@pcType", System.Data.SqlDbType.Int),
 								  new SqlParameter("@pcName", System.Data.SqlDbType.VarChar,50),
-								  new SqlParameter("@pcPath", System.Data.SqlDbType.VarChar,50),
+								  new SqlParameter("@pcPath", System.Data.SqlDbType.VarChar,255),
 								  new SqlParameter("@pcExtd", System.Data.SqlDbType.VarChar,5),
 								  new SqlParameter("@pcPhotoData",System.Data.SqlDbType.Image)
                                   };
