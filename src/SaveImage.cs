@@ -366,9 +366,9 @@ namespace Updatephoto
                 }
                 else
                 {
-                    // This test is case-sensitive: only lower-case "pak" reaches here. Upper-case
-                    // PAK names containing "PH" were taken above.
-                    if (filename.Contains("pak"))
+                    // Pak names in any case reach here, as the file search ignores case. PAK names
+                    // containing "PH" were taken above.
+                    if (filename.ToLower().Contains("pak"))
                     {
                         if (filepath.Contains("SEL"))
                         {
@@ -539,7 +539,7 @@ namespace Updatephoto
                 }
                 else
                 {
-                    if (filename.Contains("pak"))
+                    if (filename.ToLower().Contains("pak"))
                     {
                         if (filepath.Contains("SEL"))
                         {
