@@ -731,17 +731,20 @@ namespace Updatephoto
                 string Message = ex.Message + "\n\n" + ex.Source + "\n\n" + ex.StackTrace;
 
 
-                // On the first failure the source does not exist yet, so this call only registers
-                // it and that message is lost. Registering a source needs administrative rights.
+                // On the first failure the source does not exist yet, so it is registered before the
+                // message is written. Registering a source needs administrative rights.
                 if (EventLog.SourceExists(EventSource))
                 {
-                    EventLog Log = new EventLog(LogName);
-                    Log.Source = EventSource;
-                    Log.WriteEntry(Message, EventLogEntryType.Error);
+                    using (EventLog Log = new EventLog(LogName))
+                    {
+                        Log.Source = EventSource;
+                        Log.WriteEntry(Message, EventLogEntryType.Error);
+                    }
                 }
                 else
                 {
                     EventLog.CreateEventSource(EventSource, LogName);
+                    EventLog.WriteEntry(EventSource, Message, EventLogEntryType.Error);
                 }
 
             }
