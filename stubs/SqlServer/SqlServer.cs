@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -383,7 +384,7 @@ namespace SqlServerStandIn
 
             // Column types sent back: int, datetime, uniqueidentifier, varbinary(max) and nvarchar(max).
             static readonly byte[][] TypeInfos = { new byte[] { 0x26, 4 }, new byte[] { 0x6F, 8 }, new byte[] { 0x24, 16 },
-                new byte[] { 0xA5, 0xFF, 0xFF }, new byte[] { 0xE7, 0xFF, 0xFF, 0x04, 0x08, 0xD0, 0x00, 0x00 } };
+                new byte[] { 0xA5, 0xFF, 0xFF }, new byte[] { 0xE7, 0xFF, 0xFF }.Concat(Collation).ToArray() };
 
             static int Kind(Type type)
             {
