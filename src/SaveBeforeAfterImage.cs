@@ -24,7 +24,7 @@ namespace Updatephoto
         // Define the Log Name
         protected const string c_LogName = "Application";
 
-        private DateTime _nowdatestring;
+        private DateTime _startdate;
         private string file_name = ConfigurationManager.AppSettings["filename"].ToString();
         private string start_time = string.Empty;
         private string prefix = "pak";
@@ -54,8 +54,8 @@ namespace Updatephoto
         {
             // An unset date is the default DateTime.MinValue, so it falls back to today. This
             // class exposes no setter, so the fallback always applies.
-            if (_nowdatestring.CompareTo(DateTime.MinValue) == 0)
-                _nowdatestring = DateTime.Today;
+            if (_startdate.CompareTo(DateTime.MinValue) == 0)
+                _startdate = DateTime.Today;
             try
             {
                 string proc = "aspx_LoadBeforeAfterPhoto";

@@ -25,7 +25,7 @@ namespace Updatephoto
         // Define the Log Name
         protected const string c_LogName = "Application";
 
-        private DateTime _nowdatestring;
+        private DateTime _startdate;
         /// <summary>
         /// The default folder pattern matches 11-character style folders whose ninth and tenth
         /// characters are "00". StyleCode replaces it.
@@ -42,7 +42,7 @@ namespace Updatephoto
         }
         public DateTime StartDate
         {
-            set { _nowdatestring = value; }
+            set { _startdate = value; }
         }
         #endregion
 
@@ -66,8 +66,8 @@ namespace Updatephoto
         {
             // With no StartDate set, only files created and written on or before today are
             // processed.
-            if (_nowdatestring.CompareTo(DateTime.MinValue) == 0)
-                _nowdatestring = DateTime.Today;
+            if (_startdate.CompareTo(DateTime.MinValue) == 0)
+                _startdate = DateTime.Today;
             try
             {
                 string floderpath = ConfigurationManager.AppSettings["floderpath"].ToString();//本地路径
@@ -115,7 +115,7 @@ namespace Updatephoto
                     {
                         FileInfo file = new FileInfo(filename2);
                         //获取文件创建时间和修改时间
-                        if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _nowdatestring) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _nowdatestring) > 0)
+                        if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _startdate) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _startdate) > 0)
                             continue;
 
                         string filepath = file.FullName;
@@ -154,7 +154,7 @@ namespace Updatephoto
                         {
                             FileInfo file = new FileInfo(filename2);
                             //获取文件创建时间和修改时间
-                            if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _nowdatestring) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _nowdatestring) > 0)
+                            if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _startdate) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _startdate) > 0)
                                 continue;
 
                             string filepath = file.FullName;
@@ -203,7 +203,7 @@ namespace Updatephoto
                                 {
                                     FileInfo file = new FileInfo(filename2);
                                     //获取文件创建时间和修改时间
-                                    if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _nowdatestring) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _nowdatestring) > 0)
+                                    if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _startdate) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _startdate) > 0)
                                         continue;
 
                                     string filepath = file.FullName;
@@ -253,7 +253,7 @@ namespace Updatephoto
                                     {
                                         FileInfo file = new FileInfo(filename2);
                                         //获取文件创建时间和修改时间
-                                        if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _nowdatestring) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _nowdatestring) > 0)
+                                        if (DateTime.Compare(DateTime.Parse(file.CreationTime.ToShortDateString()), _startdate) > 0 || DateTime.Compare(DateTime.Parse(file.LastWriteTime.ToShortDateString()), _startdate) > 0)
                                             continue;
 
                                         string filepath = file.FullName;
