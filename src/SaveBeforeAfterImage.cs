@@ -74,7 +74,7 @@ namespace Updatephoto
                 string fileFolder = ConfigurationManager.AppSettings["floderpath"].ToString();//本地路径
                 if (!Directory.Exists(fileFolder))
                 {
-                    WriteLogToFile(new Exception("folder not exists."));
+                    WriteLogToEventLog(new Exception("folder not exists."));
                     return;
                 }
 
@@ -138,7 +138,7 @@ namespace Updatephoto
             {
                 // Any failure, including a missing column or an unparsable date, stops the
                 // remaining rows and is only logged.
-                WriteLogToFile(ex);
+                WriteLogToEventLog(ex);
             }
         }
 
@@ -182,7 +182,7 @@ namespace Updatephoto
             }
             catch (Exception ex)
             {
-                WriteLogToFile(ex);
+                WriteLogToEventLog(ex);
             }
         }
 
@@ -203,7 +203,7 @@ namespace Updatephoto
         /// 写应用程序日志
         /// </summary>
         /// <param name="ex"></param>
-        private void WriteLogToFile(Exception ex)
+        private void WriteLogToEventLog(Exception ex)
         {
             try
             {

@@ -73,7 +73,7 @@ namespace Updatephoto
                 string floderpath = ConfigurationManager.AppSettings["floderpath"].ToString();//本地路径
                 if (!Directory.Exists(floderpath))
                 {
-                    WriteLogToFile(new Exception("folder not exists."));
+                    WriteLogToEventLog(new Exception("folder not exists."));
                     return;
                 }
 
@@ -181,7 +181,7 @@ namespace Updatephoto
 
                     if (!Directory.Exists(sourcepath))
                     {
-                        WriteLogToFile(new Exception("folder not exists."));
+                        WriteLogToEventLog(new Exception("folder not exists."));
                         // This return also skips nothing further, because the backup is the last
                         // step.
                         return;
@@ -227,7 +227,7 @@ namespace Updatephoto
 
                         if (!Directory.Exists(root))
                         {
-                            WriteLogToFile(new Exception("folder not exists."));
+                            WriteLogToEventLog(new Exception("folder not exists."));
                             return;
                         }
 
@@ -269,7 +269,7 @@ namespace Updatephoto
                 }
             catch (Exception ex)
             {
-                WriteLogToFile(ex);
+                WriteLogToEventLog(ex);
             }
         }
         #endregion
@@ -485,7 +485,7 @@ namespace Updatephoto
             }
             catch (Exception ex)
             {
-                WriteLogToFile(ex);
+                WriteLogToEventLog(ex);
                 Tiger.Common.DBClient.NonQuery(String.Format("photoSaveLog '{0}',N'{1}'", SqlEscape(ex.Message), "写入数据错误"), conn);
             }
         }
@@ -611,7 +611,7 @@ namespace Updatephoto
             }
             catch (Exception ex)
             {
-                WriteLogToFile(ex);
+                WriteLogToEventLog(ex);
                 Tiger.Common.DBClient.NonQuery(String.Format("photoSaveLog '{0}',N'{1}'", SqlEscape(ex.Message), "写入数据错误"), conn);
             }
         }
@@ -724,7 +724,7 @@ namespace Updatephoto
         /// 写应用程序日志
         /// </summary>
         /// <param name="ex"></param>
-        private void WriteLogToFile(Exception ex)
+        private void WriteLogToEventLog(Exception ex)
         {
             try
             {
