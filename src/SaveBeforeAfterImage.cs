@@ -111,9 +111,9 @@ namespace Updatephoto
                                 // then "?", then the last five characters of the folder path, with
                                 // the sequence number. For example, file "pak1_2.jpg" in folder
                                 // "...\pak12345" gives "pak1?12345" and sequence "2".
-                                string stylenum = filename.Substring(0, 4);
-                                string color = dir.Substring(dir.Length - 5, 5);
-                                string picname = stylenum + "?" + color;
+                                string nameprefix = filename.Substring(0, 4);
+                                string foldersuffix = dir.Substring(dir.Length - 5, 5);
+                                string picname = nameprefix + "?" + foldersuffix;
 
                                 // The package id, picture name and sequence are spliced into the
                                 // filter text unescaped, so a single quote in any of them makes
