@@ -28,7 +28,7 @@ namespace Updatephoto.Tests
             string schema = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql");
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.GetFullPath("eventlog"));
-            // Registered as on an installed machine, so that every failure is written.
+            // Registered as on an installed machine, so that the Application log exists before the tests read it.
             EventLog.CreateEventSource("Tiger.UploadPhoto", "Application");
             new SqlServer(schema, "data").Start(int.Parse(new SqlConnectionStringBuilder(EShop).DataSource.Split(',')[1]));
         }
